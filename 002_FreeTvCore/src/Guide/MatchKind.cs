@@ -1,0 +1,9 @@
+using System.Text.Json;
+using FreeTv.Core.Cache;
+
+namespace FreeTv.Core.Guide;
+
+/// <summary>
+/// Ways a guide entry can be tied to a channel: by id, by stream URL, or by name.
+/// </summary>
+public enum MatchKind { Id, StreamUrl, Name }
