@@ -1,5 +1,4 @@
 using System.Text.Json;
-using FreeTv.Core.Cache;
 
 namespace FreeTv.Core.Guide;
 
