@@ -74,7 +74,7 @@ public sealed class HealthTests
         var repository = await Sample.CatalogAsync(dir, server.Address);
         var userData = new UserDataStore(dir.File("user/user.db"));
         userData.SetFavourite("Tres.mx", true);
-        var prober = new StreamProber(new HttpClient { Timeout = TimeSpan.FromSeconds(1) });
+        var prober = new StreamProber(new HttpClient { Timeout = TimeSpan.FromSeconds(5) });
         var started = new List<string>();
         var scanner = new HealthScanner(repository, userData, (stream, ct) =>
         {

@@ -70,10 +70,10 @@ internal sealed partial class PageViewModel : ObservableObject, IPlayList
         {
             // Channels is recomputed on each read, so the count always follows the current chip.
             int count = Channels.Count;
-            // Only the genre page says "match", since an empty chip there reflects the filter,
+            // Only the category page says "match", since an empty chip there reflects the filter,
             // while other kinds simply have nothing.
             if (count == 0)
-                return Query.Kind == PageKind.Genre ? "No channels match" : "No channels";
+                return Query.Kind == PageKind.Category ? "No channels match" : "No channels";
             if (count == 1)
                 return "1 channel";
             // N0 groups thousands in the user's culture, so 12345 reads "12,345 channels" under

@@ -215,7 +215,7 @@ internal sealed partial class UserState : ObservableObject
 		string key = url.OriginalString;
 		switch (health)
 		{
-			case StreamHealth.Streams:
+			case StreamHealth.Ok:
 			{
 				// The player's own failure in this process wins over a check.
 				if (!this._playFailedUrls.Contains(key) && this._failedUrls.Remove(key))
@@ -227,7 +227,7 @@ internal sealed partial class UserState : ObservableObject
 
 				return StreamStatus.Ok;
 			}
-			case StreamHealth.Unopenable:
+			case StreamHealth.Failed:
 			{
 				// A stream that played in this process is not marked by a check.
 				if (this._playedUrls.Contains(key))
