@@ -1,16 +1,40 @@
+using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using FreeTv.App.ViewModels;
+using FreeTv.Core.Browse;
+using FreeTv.Core.Data;
 
 namespace FreeTv.App.Controls;
 
 /// <summary>One row of tiles — a header band and a horizontal strip holding the row's
-/// tiles, with chevrons to page through it while hovered.</summary>
-internal sealed partial class TileRow : UserControl
+/// tiles, with chevrons to page through it while hovered. Its data context is the shelf; a
+/// channel row is also the play list of a channel played from it.</summary>
+internal sealed partial class TileRow : UserControl, IPlayList
 {
+    public static readonly DependencyProperty ItemsProperty = DependencyProperty.Register(
+        nameof(Items), typeof(IEnumerable), typeof(TileRow));
+
     private bool _hovered;
 
-    public TileRow() => InitializeComponent();
+    public TileRow()
+    {
+        InitializeComponent();
+        // MainWindow.FindPlayList reads the Tag of a tile's containers first.
+        Tag = this;
+    }
+
+    /// <summary>The row's tiles: channels, countries or categories.</summary>
+    public IEnumerable? Items
+    {
+        get => (IEnumerable?)GetValue(ItemsProperty);
+        set => SetValue(ItemsProperty, value);
+    }
+
+    public IReadOnlyList<CatalogChannel> PlayList => Items as IReadOnlyList<CatalogChannel> ?? [];
+
+    public string ListName => (DataContext as Shelf)?.Title ?? "";
 
     /// <summary>
     /// Pages 85% of the visible width, so a few tiles stay in view as a reference.
