@@ -52,13 +52,12 @@ public sealed class ChannelMatcher
         if (_ids is null)
             return new(sourceId, MatchKind.Id);
 
+        if (_ids.Contains(sourceId))
+            return new(sourceId, MatchKind.Id);
         // "Channel.us@East" is a feed of "Channel.us".
         var at = sourceId.IndexOf('@', StringComparison.Ordinal);
-        foreach (var id in at < 0 ? [sourceId] : new[] { sourceId, sourceId[..at] })
-        {
-            if (_ids.Contains(id))
-                return new(id, MatchKind.Id);
-        }
+        if (at > 0 && _ids.Contains(sourceId[..at]))
+            return new(sourceId[..at], MatchKind.Id);
 
         if (_urlWords.GetValueOrDefault(sourceId) is { } byUrl)
             return new(byUrl, MatchKind.StreamUrl);
