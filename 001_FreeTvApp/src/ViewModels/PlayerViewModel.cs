@@ -21,6 +21,9 @@ internal sealed partial class PlayerViewModel : ObservableObject, IDisposable
 
     private int _index;
 
+    // Where in the list the channel played before stands; null until the channel changes.
+    private int? _lastIndex;
+
     // The streams of the channel in play, in FindStreams' order, and the one being tried.
     private IReadOnlyList<ChannelStream> _streams = [];
     private int _streamIndex;
@@ -45,12 +48,11 @@ internal sealed partial class PlayerViewModel : ObservableObject, IDisposable
     /// <summary>The name of the list the channels come from.</summary>
     public string ListName { get; }
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(Previous), nameof(Next))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(Previous), nameof(Next), nameof(Last))]
     public partial CatalogChannel Channel { get; private set; }
 
     /// <summary>The channel played before this one, for "back"; null until the channel changes.</summary>
-    [ObservableProperty]
-    public partial CatalogChannel? Last { get; private set; }
+    public CatalogChannel? Last => _lastIndex is { } index ? _list[index] : null;
 
     /// <summary>The stream the window is to play; null while none is chosen.</summary>
     [ObservableProperty]
@@ -85,13 +87,7 @@ internal sealed partial class PlayerViewModel : ObservableObject, IDisposable
 
     /// <summary>Back to the channel played before, wherever it stands in the list.</summary>
     [RelayCommand]
-    private Task GoBack()
-    {
-        if (Last is not { } last)
-            return Task.CompletedTask;
-        var index = IndexOf(last);
-        return index < 0 ? Task.CompletedTask : SwitchAsync(index);
-    }
+    private Task GoBack() => _lastIndex is { } index ? SwitchAsync(index) : Task.CompletedTask;
 
     /// <summary>The window's player has started showing <see cref="Stream"/>.</summary>
     public void StreamPlaying()
@@ -123,7 +119,7 @@ internal sealed partial class PlayerViewModel : ObservableObject, IDisposable
 
     private Task SwitchAsync(int index)
     {
-        Last = Channel;
+        _lastIndex = _index;
         _index = index;
         Channel = _list[index];
         return PlayChannelAsync();
@@ -179,16 +175,6 @@ internal sealed partial class PlayerViewModel : ObservableObject, IDisposable
         (Now, Coming) = _guide().NowAndNext(Channel.Id, DateTimeOffset.Now);
     }
 
-    private int IndexOf(CatalogChannel channel)
-    {
-        for (var i = 0; i < _list.Count; i++)
-        {
-            if (ReferenceEquals(_list[i], channel))
-                return i;
-        }
-        return -1;
-    }
-
     private void SetStatus(StreamStatus status, string text)
     {
         Status = status;
@@ -199,7 +185,6 @@ internal sealed partial class PlayerViewModel : ObservableObject, IDisposable
     {
         StreamStatus.Ok => "The stream answers",
         StreamStatus.Failed => "The stream does not answer",
-        StreamStatus.Checking => "Checking…",
         _ => "The stream did not answer in time",
     };
 }

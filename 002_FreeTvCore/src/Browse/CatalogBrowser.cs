@@ -35,16 +35,14 @@ public static class CatalogBrowser
                 $"{Count(shown.Count)} from {countries.Count:N0} countries in {catalog.LanguageCount:N0} languages"),
             [.. countries.OrderByDescending(g => g.Count).ThenBy(g => g.Name, StringComparer.CurrentCulture)]));
 
-        var categories = shown
-            .SelectMany(c => c.Categories, (channel, id) => (channel, id))
-            .GroupBy(p => p.id, StringComparer.Ordinal)
-            .Select(g => new CategoryGroup(g.Key, catalog.CategoryName(g.Key), [.. g.Select(p => p.channel)]))
+        var categories = GroupBy(shown, c => c.Categories)
+            .Select(g => new CategoryGroup(g.Key, catalog.CategoryName(g.Key), g.Channels))
             .OrderByDescending(g => g.Count)
             .ThenBy(g => g.Name, StringComparer.CurrentCulture)
             .ToList();
         shelves.Add(new CategoryShelf("Categories", string.Create(CultureInfo.CurrentCulture, $"{categories.Count:N0} kinds of channel"), categories));
 
-        var gems = HiddenGems(catalog, shown);
+        var gems = HiddenGems(countries, shown);
         shelves.Add(new ChannelShelf("Hidden gems", "From countries with few channels", gems, new PageQuery(PageKind.HiddenGems)));
         return shelves;
     }
@@ -68,7 +66,7 @@ public static class CatalogBrowser
                 return new(catalog.CategoryName(query.Value), Chips(channels, CountryOf, catalog.CountryName));
             }
             case PageKind.HiddenGems:
-                return new("Hidden gems", Chips(HiddenGems(catalog, shown), CountryOf, catalog.CountryName));
+                return new("Hidden gems", Chips(HiddenGems(CountryGroups(catalog, shown), shown), CountryOf, catalog.CountryName));
             case PageKind.Search:
             {
                 var text = query.Value.Trim();
@@ -93,13 +91,11 @@ public static class CatalogBrowser
 
     /// <summary>Channels without a country stay out of country groups.</summary>
     private static List<CountryGroup> CountryGroups(Catalog catalog, List<CatalogChannel> shown) =>
-        [.. shown.Where(c => c.Country is not null)
-            .GroupBy(c => c.Country, StringComparer.Ordinal)
-            .Select(g => new CountryGroup(g.Key, catalog.CountryName(g.Key), [.. g]))];
+        [.. GroupBy(shown, CountryOf).Select(g => new CountryGroup(g.Key, catalog.CountryName(g.Key), g.Channels))];
 
-    private static List<CatalogChannel> HiddenGems(Catalog catalog, List<CatalogChannel> shown)
+    private static List<CatalogChannel> HiddenGems(List<CountryGroup> countries, List<CatalogChannel> shown)
     {
-        var small = CountryGroups(catalog, shown)
+        var small = countries
             .Where(g => g.Count <= HiddenGemCountrySize)
             .Select(g => g.Code)
             .ToHashSet(StringComparer.Ordinal);
@@ -109,14 +105,20 @@ public static class CatalogBrowser
     private static IEnumerable<string> CountryOf(CatalogChannel channel) =>
         channel.Country is null ? [] : [channel.Country];
 
+    /// <summary>The channels under each of their keys, in the channels' order; a channel can stand under several.</summary>
+    private static IEnumerable<(string Key, List<CatalogChannel> Channels)> GroupBy(
+        IEnumerable<CatalogChannel> channels, Func<CatalogChannel, IEnumerable<string>> keys) =>
+        channels
+            .SelectMany(keys, (channel, key) => (channel, key))
+            .GroupBy(p => p.key, StringComparer.Ordinal)
+            .Select(g => (g.Key, g.Select(p => p.channel).ToList()));
+
     /// <summary>"All", then one chip a key, by name.</summary>
     private static List<Chip> Chips(List<CatalogChannel> channels, Func<CatalogChannel, IEnumerable<string>> keys, Func<string, string> name) =>
         [
             new Chip("All", channels),
-            .. channels
-                .SelectMany(keys, (channel, key) => (channel, key))
-                .GroupBy(p => p.key, StringComparer.Ordinal)
-                .Select(g => new Chip(name(g.Key), [.. g.Select(p => p.channel)]))
+            .. GroupBy(channels, keys)
+                .Select(g => new Chip(name(g.Key), g.Channels))
                 .OrderBy(c => c.Label, StringComparer.CurrentCulture),
         ];
 
