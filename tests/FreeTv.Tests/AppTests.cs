@@ -32,7 +32,7 @@ public sealed class AppTests
     public async Task Home_loads_the_catalogue_and_opens_pages_and_searches()
     {
         using var dir = new TempDir();
-        var (home, _, _, _) = await HomeAsync(dir);
+        var (home, user, _, _) = await HomeAsync(dir);
 
         Assert.Equal(3, home.Catalog.Channels.Count);
         Assert.Equal(["Countries", "Categories", "Hidden gems"], home.Shelves.Select(s => s.Title));
@@ -40,6 +40,14 @@ public sealed class AppTests
         home.OpenPageCommand.Execute(new PageQuery(PageKind.Country, "US"));
         Assert.Equal("United States", home.Page?.Title);
         Assert.Equal("2 channels", home.Page?.CountText);
+
+        // A star keeps an open country page where it was; the Favourites page shows it.
+        var country = home.Page;
+        await user.SetFavouriteAsync("Two.us", true);
+        Assert.Same(country, home.Page);
+        home.OpenPageCommand.Execute(new PageQuery(PageKind.Favourites));
+        await user.SetFavouriteAsync("One.us", true);
+        Assert.Equal(["One.us", "Two.us"], home.Page!.PlayList.Select(c => c.Id).Order());
 
         home.SearchText = "tres";
         Assert.Equal(PageKind.Search, home.Page?.Query.Kind);

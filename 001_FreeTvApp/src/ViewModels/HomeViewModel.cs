@@ -15,8 +15,11 @@ namespace FreeTv.App.ViewModels;
 /// </summary>
 internal sealed partial class HomeViewModel : ObservableObject, IDisposable
 {
-    /// <summary>The name the viewer's own guide address is kept under.</summary>
-    private const string OwnGuideName = "Your guide";
+    /// <summary>
+    /// The name the viewer's own guide address is kept under; the warnings add "guide" to a
+    /// source's name, so this reads "Your guide could not be updated".
+    /// </summary>
+    private const string OwnGuideName = "Your";
 
     private readonly ChannelRepository _repository;
     private readonly UserState _user;
@@ -253,7 +256,18 @@ internal sealed partial class HomeViewModel : ObservableObject, IDisposable
             Page = null;
     }
 
-    private void User_PersonalChanged(object? sender, EventArgs e) => Rebuild();
+    /// <summary>
+    /// Only the shelves and the Favourites page show favourites or recently watched; any other
+    /// open page stays the same object, so it keeps its place.
+    /// </summary>
+    private void User_PersonalChanged(object? sender, EventArgs e)
+    {
+        Shelves = CatalogBrowser.Home(Catalog, _user.Favourites, _user.Recent, Show);
+        var favourites = new PageQuery(PageKind.Favourites);
+        _pages.Remove(favourites);
+        if (Page?.Query == favourites)
+            Reopen();
+    }
 
     private bool Show(CatalogChannel channel) => !HideDeadChannels || _user.HasWorkingStream(channel);
 
@@ -265,13 +279,17 @@ internal sealed partial class HomeViewModel : ObservableObject, IDisposable
     {
         Shelves = CatalogBrowser.Home(Catalog, _user.Favourites, _user.Recent, Show);
         _pages.Clear();
-        if (Page is { } open)
-        {
-            var label = open.SelectedChip?.Label;
-            OpenPage(open.Query);
-            // The same chip stays chosen where the page still has it.
-            Page!.SelectedChip = Page.Chips.FirstOrDefault(c => c.Label == label) ?? Page.SelectedChip;
-        }
+        if (Page is not null)
+            Reopen();
+    }
+
+    /// <summary>The open page built again, on the chip it had where it still has it.</summary>
+    private void Reopen()
+    {
+        var open = Page!;
+        var label = open.SelectedChip?.Label;
+        OpenPage(open.Query);
+        Page!.SelectedChip = Page.Chips.FirstOrDefault(c => c.Label == label) ?? Page.SelectedChip;
     }
 
     /// <summary>Hands each result to the channel that ScanAsync reads.</summary>

@@ -31,6 +31,10 @@ internal sealed partial class PlayerViewModel : ObservableObject, IDisposable
     // Cancelled when the channel changes or the player closes.
     private CancellationTokenSource _attempt = new();
 
+    // Now and next are read again each minute while the player is open, as the tiles' clock
+    // does, so they follow the clock and the hourly guide refresh; disposed when it closes.
+    private readonly PeriodicTimer _clock = new(TimeSpan.FromMinutes(1));
+
     public PlayerViewModel(ChannelRepository repository, UserState user, StreamProber prober,
         IReadOnlyList<CatalogChannel> list, int index, string listName, Func<ProgrammeGuide> guide)
     {
@@ -77,7 +81,11 @@ internal sealed partial class PlayerViewModel : ObservableObject, IDisposable
     public CatalogChannel? Next => _index + 1 < _list.Count ? _list[_index + 1] : null;
 
     /// <summary>Starts on the channel the player was opened with.</summary>
-    public Task StartAsync() => PlayChannelAsync();
+    public Task StartAsync()
+    {
+        _ = FollowGuideAsync();
+        return PlayChannelAsync();
+    }
 
     [RelayCommand]
     private Task GoPrevious() => Previous is not null ? SwitchAsync(_index - 1) : Task.CompletedTask;
@@ -115,7 +123,11 @@ internal sealed partial class PlayerViewModel : ObservableObject, IDisposable
             SetStatus(status ?? StreamStatus.Unknown, Describe(status ?? StreamStatus.Unknown));
     }
 
-    public void Dispose() => _attempt.Cancel();
+    public void Dispose()
+    {
+        _attempt.Cancel();
+        _clock.Dispose();
+    }
 
     private Task SwitchAsync(int index)
     {
@@ -168,6 +180,12 @@ internal sealed partial class PlayerViewModel : ObservableObject, IDisposable
             return;
         }
         SetStatus(StreamStatus.Failed, "No stream of this channel plays right now.");
+    }
+
+    private async Task FollowGuideAsync()
+    {
+        while (await _clock.WaitForNextTickAsync())
+            UpdateGuide();
     }
 
     private void UpdateGuide()
