@@ -15,17 +15,23 @@ internal sealed class StreamServer : IDisposable
 
     public StreamServer()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Address = $"http://127.0.0.1:{port}/";
+        Address = $"http://127.0.0.1:{FreePort()}/";
         _listener.Prefixes.Add(Address);
         _listener.Start();
         _ = ServeAsync();
     }
 
     public string Address { get; }
+
+    /// <summary>A loopback port that nothing listens on.</summary>
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
 
     private async Task ServeAsync()
     {
@@ -99,10 +105,7 @@ public sealed class HealthTests
     [Fact]
     public async Task Prober_answers_failed_for_a_refused_connection_and_rethrows_a_cancel()
     {
-        var port = new TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        var closed = new Uri($"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/live.m3u8");
-        port.Stop();
+        var closed = new Uri($"http://127.0.0.1:{StreamServer.FreePort()}/live.m3u8");
         var prober = new StreamProber(new HttpClient());
         var stream = new ChannelStream("A", "A", "A", closed, "720p", "", null);
 

@@ -265,8 +265,8 @@ internal sealed partial class HomeViewModel : ObservableObject, IDisposable
         Shelves = CatalogBrowser.Home(Catalog, _user.Favourites, _user.Recent, Show);
         var favourites = new PageQuery(PageKind.Favourites);
         _pages.Remove(favourites);
-        if (Page?.Query == favourites)
-            Reopen();
+        if (Page is { } open && open.Query == favourites)
+            Reopen(open);
     }
 
     private bool Show(CatalogChannel channel) => !HideDeadChannels || _user.HasWorkingStream(channel);
@@ -279,14 +279,13 @@ internal sealed partial class HomeViewModel : ObservableObject, IDisposable
     {
         Shelves = CatalogBrowser.Home(Catalog, _user.Favourites, _user.Recent, Show);
         _pages.Clear();
-        if (Page is not null)
-            Reopen();
+        if (Page is { } open)
+            Reopen(open);
     }
 
     /// <summary>The open page built again, on the chip it had where it still has it.</summary>
-    private void Reopen()
+    private void Reopen(PageViewModel open)
     {
-        var open = Page!;
         var label = open.SelectedChip?.Label;
         OpenPage(open.Query);
         Page!.SelectedChip = Page.Chips.FirstOrDefault(c => c.Label == label) ?? Page.SelectedChip;

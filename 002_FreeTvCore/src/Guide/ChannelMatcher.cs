@@ -49,10 +49,7 @@ public sealed class ChannelMatcher
         ArgumentNullException.ThrowIfNull(sourceId);
         ArgumentNullException.ThrowIfNull(displayNames);
 
-        if (_ids is null)
-            return new(sourceId, MatchKind.Id);
-
-        if (_ids.Contains(sourceId))
+        if (_ids is null || _ids.Contains(sourceId))
             return new(sourceId, MatchKind.Id);
         // "Channel.us@East" is a feed of "Channel.us".
         var at = sourceId.IndexOf('@', StringComparison.Ordinal);
