@@ -142,6 +142,8 @@ public sealed class AppTests
         for (var i = 0; i < 22; i++)
             await user.StreamPlayedAsync(new ChannelStream("c" + i, "C", "C", new Uri("https://s.example/" + i), "", "", null));
         await user.StreamFailedToPlayAsync(new ChannelStream("x", "X", "X", new Uri("https://s.example/x"), "", "", null));
+        // A check that finds it answering does not call it working while the player's failure stands.
+        Assert.Null(user.ApplyCheck(new Uri("https://s.example/x"), StreamHealth.Ok, userAction: false));
 
         var again = new UserState(store);
         await again.LoadAsync();

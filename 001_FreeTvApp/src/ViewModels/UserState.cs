@@ -225,7 +225,7 @@ internal sealed partial class UserState : ObservableObject
 					_ = SaveMarkAsync(url, failed: false, userAction);
 				}
 
-				return StreamStatus.Ok;
+				return this._playFailedUrls.Contains(key) ? null : StreamStatus.Ok;
 			}
 			case StreamHealth.Failed:
 			{
